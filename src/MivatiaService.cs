@@ -24,7 +24,6 @@ namespace com.obrefen.mivatia.beautywall.service {
         private System.Timers.Timer unityUpdaterServiceUpdaterTimer;
         private static bool updateFlag = false;
         private static int amountOfRetries = 0;
-        private static int screen = 1;
 
         /// <summary>
         /// Both threads are started outside the service start call, so OnStart returns quickly
@@ -260,9 +259,7 @@ namespace com.obrefen.mivatia.beautywall.service {
             //Define paths
             String currentFolder = Standard.MainFolderPath + Standard.CurrentFolder;
             String archiveFolder = Standard.MainFolderPath + Standard.ArchiveFolder;
-            // The "hh" format is a 12-hour clock, so an archive made at 01:00 and one at 13:00 get
-            // the same hour digits.
-            String archiveSubFolder = DateTime.Now.ToString("yyyyMMddhhmmss");
+            String archiveSubFolder = DateTime.Now.ToString("yyyyMMddHHmmss");
             String deleteFolder = archiveFolder + "\\" + archiveSubFolder;
             String newSourceFolder = Standard.MainFolderPath + newInfo.UpdateFolder + "\\app";
 
@@ -330,7 +327,7 @@ namespace com.obrefen.mivatia.beautywall.service {
                                     // The version number is read from the folder name after
                                     // skipping its first four characters, e.g. "...\\arch12" gives
                                     // "12".
-                                    int index = archivedVersions[i].LastIndexOf('\\') + 1 + 4;
+                                    int index = archivedVersions[i].LastIndexOf(Path.DirectorySeparatorChar) + 1 + 4;
                                     if (index < archivedVersions[i].Length)
                                         versionNumbers.Add(archivedVersions[i].Substring(index));
                                     else
@@ -434,7 +431,7 @@ namespace com.obrefen.mivatia.beautywall.service {
             }
         }
 
-        private static void StartUpdateScreenApp() {
+        private static void StartUpdateScreenApp(Object screen) {
             String exePath = Standard.MainFolderPath + Standard.ServiceFolder + "\\" + Standard.ProcessUpdateScreen + ".exe";
             Log.Debug("Running " + exePath + " args: " + screen);
             // The screen code is passed as the second argument after a fixed first word.
@@ -451,11 +448,8 @@ namespace com.obrefen.mivatia.beautywall.service {
         *      12 : Reverted Update
         */
         private static void WriteToScreen(int s) {
-            // The code is kept in a shared field that the new thread reads later, so two quick
-            // calls can both show the later code.
-            screen = s;
             Thread t = new Thread(StartUpdateScreenApp);
-            t.Start();
+            t.Start(s);
         }
 
 
