@@ -99,14 +99,15 @@ public class MivatiaServiceTests : IClassFixture<ServiceFixture> {
 
     [Fact]
     public void LivenessCheckLaunchesTheDisplayAppUntilTheRetriesRunOutThenShowsTheErrorScreen() {
-        Assert.True(WaitFor(() => Read("launches.txt") == "1.0"));  // the launch at start
+        Func<int> launches = () => Read("launches.txt").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+        Assert.True(WaitFor(() => launches() == 1));  // the launch at start
         for (int retry = 1; retry <= Standard.MaxNumberOfCrashRetries; retry++) {
             fixture.Service.UnityCheckEvent(null, null);
-            Assert.True(WaitFor(() => Read("launches.txt").Split('\n').Length == 1 + retry));
+            Assert.True(WaitFor(() => launches() == 1 + retry));
         }
         fixture.Service.UnityCheckEvent(null, null);
         Assert.True(WaitFor(() => Read("screens.txt").EndsWith("-1\n-1")));
-        Assert.Equal(1 + Standard.MaxNumberOfCrashRetries, Read("launches.txt").Split('\n').Length);
+        Assert.Equal(1 + Standard.MaxNumberOfCrashRetries, launches());
     }
 
     [Fact]
