@@ -10,9 +10,10 @@ using Xunit;
 
 /// <summary>
 /// One service, started as the service host starts it, over a main folder of the test's own. The
-/// display and screen programs there are scripts that leave a trace in the main folder.
+/// display and screen programs there are scripts that leave a trace in the main folder. The folder is
+/// left in place: the service's threads may still log into it when the tests end.
 /// </summary>
-public class ServiceFixture : IDisposable {
+public class ServiceFixture {
     public readonly String Main = Path.Combine(Path.GetTempPath(), "mivatia-test-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
     public readonly TestService Service;
 
@@ -51,10 +52,6 @@ public class ServiceFixture : IDisposable {
     private static void WriteScript(String path, String line) {
         File.WriteAllText(path, "#!/bin/sh\n" + line + "\n");
         System.Diagnostics.Process.Start("chmod", "755 " + path).WaitForExit();
-    }
-
-    public void Dispose() {
-        Directory.Delete(Main, true);
     }
 }
 
