@@ -17,41 +17,41 @@ namespace com.obrefen.mivatia.beautywall.core {
         /// </summary>
         public static void LaunchChildProcess(String appPath, String cmdLine) {
             try {
-                uint sessionId = WTSGetActiveConsoleSessionId();
-                IntPtr userToken;
-                if (!WTSQueryUserToken(sessionId, out userToken)) {
-                    Log.Error("WTSQueryUserToken failed for session " + sessionId + ": error " + Marshal.GetLastWin32Error());
-                    return;
-                }
                 try {
-                    STARTUPINFO startupInfo = new STARTUPINFO();
-                    startupInfo.cb = Marshal.SizeOf(typeof(STARTUPINFO));
-                    startupInfo.lpDesktop = "winsta0\\default";
-                    PROCESS_INFORMATION processInfo;
-                    if (!CreateProcessAsUser(userToken, appPath, cmdLine, IntPtr.Zero, IntPtr.Zero, false, 0,
-                            IntPtr.Zero, Path.GetDirectoryName(appPath), ref startupInfo, out processInfo)) {
-                        Log.Error("CreateProcessAsUser failed for " + appPath + ": error " + Marshal.GetLastWin32Error());
-                        return;
-                    }
-                    CloseHandle(processInfo.hThread);
-                    CloseHandle(processInfo.hProcess);
+                    LaunchInConsoleSession(appPath, cmdLine);
                 }
-                finally {
-                    CloseHandle(userToken);
-                }
-            }
-            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) {
-                try {
+                catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) {
                     Process.Start(appPath, cmdLine);
-                }
-                catch (Exception startError) {
-                    Log.Error("Unable to start " + appPath);
-                    Log.Error(startError);
                 }
             }
             catch (Exception e) {
                 Log.Error("Unable to start " + appPath);
                 Log.Error(e);
+            }
+        }
+
+        private static void LaunchInConsoleSession(String appPath, String cmdLine) {
+            uint sessionId = WTSGetActiveConsoleSessionId();
+            IntPtr userToken;
+            if (!WTSQueryUserToken(sessionId, out userToken)) {
+                Log.Error("WTSQueryUserToken failed for session " + sessionId + ": error " + Marshal.GetLastWin32Error());
+                return;
+            }
+            try {
+                STARTUPINFO startupInfo = new STARTUPINFO();
+                startupInfo.cb = Marshal.SizeOf(typeof(STARTUPINFO));
+                startupInfo.lpDesktop = "winsta0\\default";
+                PROCESS_INFORMATION processInfo;
+                if (!CreateProcessAsUser(userToken, appPath, cmdLine, IntPtr.Zero, IntPtr.Zero, false, 0,
+                        IntPtr.Zero, Path.GetDirectoryName(appPath), ref startupInfo, out processInfo)) {
+                    Log.Error("CreateProcessAsUser failed for " + appPath + ": error " + Marshal.GetLastWin32Error());
+                    return;
+                }
+                CloseHandle(processInfo.hThread);
+                CloseHandle(processInfo.hProcess);
+            }
+            finally {
+                CloseHandle(userToken);
             }
         }
 
