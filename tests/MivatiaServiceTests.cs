@@ -72,7 +72,11 @@ public class MivatiaServiceTests : IClassFixture<ServiceFixture> {
 
     private String Read(String relativePath) {
         String path = main + relativePath;
-        return File.Exists(path) ? File.ReadAllText(path).Trim() : "";
+        if (!File.Exists(path))
+            return "";
+        // Shared for writing, so that the service's writes go on while the test reads.
+        using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            return reader.ReadToEnd().Trim();
     }
 
     private String LogAfter(Action action) {
@@ -97,11 +101,15 @@ public class MivatiaServiceTests : IClassFixture<ServiceFixture> {
     [Fact]
     public void LivenessCheckLaunchesTheDisplayAppUntilTheRetriesRunOutThenShowsTheErrorScreen() {
         Func<int> launches = () => Read("launches.txt").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
+        // The display program only records its launch, so each check finds it gone once it has ended.
+        Func<bool> ended = () => System.Diagnostics.Process.GetProcessesByName(Standard.ProcessUnity).Length == 0;
         Assert.True(WaitFor(() => launches() == 1));  // the launch at start
         for (int retry = 1; retry <= Standard.MaxNumberOfCrashRetries; retry++) {
+            Assert.True(WaitFor(ended));
             fixture.Service.UnityCheckEvent(null, null);
             Assert.True(WaitFor(() => launches() == 1 + retry));
         }
+        Assert.True(WaitFor(ended));
         fixture.Service.UnityCheckEvent(null, null);
         Assert.True(WaitFor(() => Read("screens.txt").EndsWith("-1\n-1")));
         Assert.Equal(1 + Standard.MaxNumberOfCrashRetries, launches());
