@@ -63,25 +63,28 @@ namespace com.obrefen.mivatia.beautywall.service {
 
         /// <summary>
         /// The timer is stopped while this runs and started again at the end, so a slow update
-        /// never overlaps itself; an exception here would leave the timer stopped.
+        /// never overlaps itself; the finally block starts it again even when this throws.
         /// </summary>
         public void UUSUpdaterEvent(Object source, ElapsedEventArgs e) {
             this.unityUpdaterServiceUpdaterTimer.Stop();
 
-            String pathToInfoFile = Standard.MainFolderPath + Standard.UpdateServiceFolder + "\\" + Standard.InfoFilename;
-            String pathToUpdateInfo = Standard.MainFolderPath + Standard.UpdateAtFilename;
-            UpdateInfo infos = DBWUpdater.CompareUUSUVersions(pathToUpdateInfo, pathToInfoFile);
-            // A null result or an empty update folder means no pending service update.
-            if (infos != null && !infos.UpdateFolder.Equals("")) {
-                if (infos.IsNewer) {
-                    UpdateUUSUService(infos);
+            try {
+                String pathToInfoFile = Standard.MainFolderPath + Standard.UpdateServiceFolder + "\\" + Standard.InfoFilename;
+                String pathToUpdateInfo = Standard.MainFolderPath + Standard.UpdateAtFilename;
+                UpdateInfo infos = DBWUpdater.CompareUUSUVersions(pathToUpdateInfo, pathToInfoFile);
+                // A null result or an empty update folder means no pending service update.
+                if (infos != null && !infos.UpdateFolder.Equals("")) {
+                    if (infos.IsNewer) {
+                        UpdateUUSUService(infos);
+                    }
+                }
+                else {
+                    Log.Debug("The file doesn't exist");
                 }
             }
-            else {
-                Log.Debug("The file doesn't exist");
+            finally {
+                this.unityUpdaterServiceUpdaterTimer.Start();
             }
-
-            this.unityUpdaterServiceUpdaterTimer.Start();
 
         }
 
@@ -317,17 +320,15 @@ namespace com.obrefen.mivatia.beautywall.service {
                         else if (archivedVersions.Count > 1) {
                             //Remove working version
                             for (int i = 0; i < archivedVersions.Count; i++) {
-                                // Full paths are compared with the working version value, so
-                                // entries only match if it holds a full path.
-                                if (archivedVersions[i].Equals(Standard.WorkingVersion)) {
+                                // The working version is a folder under archive, as below.
+                                if (archivedVersions[i].Equals(Standard.MainFolderPath + Standard.ArchiveFolder + Standard.WorkingVersion)) {
                                     archivedVersions.RemoveAt(i);
                                     i--;
                                 }
                                 else {
-                                    // The version number is read from the folder name after
-                                    // skipping its first four characters, e.g. "...\\arch12" gives
-                                    // "12".
-                                    int index = archivedVersions[i].LastIndexOf(Path.DirectorySeparatorChar) + 1 + 4;
+                                    // The version number is the folder name, its yyyyMMddHHmmss
+                                    // time, year included.
+                                    int index = archivedVersions[i].LastIndexOf(Path.DirectorySeparatorChar) + 1;
                                     if (index < archivedVersions[i].Length)
                                         versionNumbers.Add(archivedVersions[i].Substring(index));
                                     else
@@ -344,11 +345,11 @@ namespace com.obrefen.mivatia.beautywall.service {
                             // refers to the same folder in both.
                             String[] fileNames = archivedVersions.ToArray();
                             if (fileNames.Length > 0) {
-                                int highestVersion = 0, highestVersionIndex = -1, tempint = 0;
+                                long highestVersion = 0, tempint = 0; int highestVersionIndex = -1;
                                 for (int i = 0; i < fileNames.Length; i++) {
                                     try
                                     {
-                                        tempint = Convert.ToInt32(versionNumbers[i]);
+                                        tempint = Convert.ToInt64(versionNumbers[i]);
                                     }
                                     catch (Exception e)
                                     {
@@ -379,9 +380,14 @@ namespace com.obrefen.mivatia.beautywall.service {
                     }
                 }
             }
-            // Runs after both success and rollback; the counter and flag reset only after cleanup,
-            // so an exception from cleanup leaves updateFlag set and blocks later updates.
-            CleanUpArchiveAndTemp();
+            // Runs after both success and rollback; a failed cleanup is logged and the counter and
+            // flag are still reset, so later updates run.
+            try {
+                CleanUpArchiveAndTemp();
+            }
+            catch (Exception e) {
+                Log.Error(e);
+            }
             amountOfRetries = 0;
             updateFlag = false;
             WriteToScreen(0);
@@ -400,7 +406,7 @@ namespace com.obrefen.mivatia.beautywall.service {
             // after a removed one.
             for (int i = 0; i < filesAndFolders.Count; i++)
             {
-                if (filesAndFolders[i].Equals(Standard.WorkingVersion))
+                if (filesAndFolders[i].Equals(Standard.MainFolderPath + Standard.ArchiveFolder + Standard.WorkingVersion))
                     filesAndFolders.Remove(filesAndFolders[i]);
             }
             // Archive names are timestamps, so an ordinal sort puts the oldest first and the
@@ -412,9 +418,8 @@ namespace com.obrefen.mivatia.beautywall.service {
                 filesAndFolders.RemoveAt(0);
             }
 
-            // Temp files are added to the kept archive paths, so the second trim counts both
-            // together, and archive paths can be handed to File.Delete, which fails; those
-            // failures are only logged.
+            // The temp files are trimmed on their own to the same backlog; failures are only logged.
+            filesAndFolders.Clear();
             filesAndFolders.AddRange(Directory.GetFiles(Standard.MainFolderPath + Standard.TempFolder));
             filesAndFolders.Sort();
             while (filesAndFolders.Count > versionBacklog)

@@ -55,6 +55,7 @@ namespace com.obrefen.mivatia.beautywall.service
             // 
             // serviceInstaller1
             // 
+            this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             this.serviceInstaller1.DelayedAutoStart = true;
             this.serviceInstaller1.Description = "Keeps the Mivatia Beauty Wall up to date.";
             this.serviceInstaller1.DisplayName = "Mivatia Beauty Wall Service";

@@ -3,6 +3,8 @@ using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using com.obrefen.mivatia.beautywall.core;
 using com.obrefen.mivatia.beautywall.service;
@@ -119,6 +121,15 @@ public class MivatiaServiceTests : IClassFixture<ServiceFixture> {
     public void DueNewerUpdateReplacesCurrentAndArchivesTheOldApp() {
         long now = LayOutUpdate(true);
         WriteUpdateAt("update", now - 60, "2.0", "1.0");
+        // A cleanup that fails, here on a temp folder that is not there, still lets the next update run.
+        Directory.Move(main + Standard.TempFolder, main + "temp-away");
+        try {
+            fixture.Service.UpdateEvent(null, null);
+        }
+        finally {
+            Directory.Move(main + "temp-away", main + Standard.TempFolder);
+        }
+        LayOutUpdate(true);
 
         fixture.Service.UpdateEvent(null, null);
 
@@ -147,7 +158,8 @@ public class MivatiaServiceTests : IClassFixture<ServiceFixture> {
     [Fact]
     public void UpdateWhoseAppLacksTheDisplayExeIsRolledBack() {
         long now = LayOutUpdate(false);
-        fixture.LayOutApp(main + Standard.ArchiveFolder + "/20000101000000", "0.9", true);
+        // From the end of an earlier year: the year counts in choosing the newest archive.
+        fixture.LayOutApp(main + Standard.ArchiveFolder + "/20001231235959", "0.9", true);
         WriteUpdateAt("update", now - 60, "2.0", "1.0");
 
         fixture.Service.UpdateEvent(null, null);
@@ -155,7 +167,7 @@ public class MivatiaServiceTests : IClassFixture<ServiceFixture> {
         // The newest archive, the app that ran before the update, is put back.
         Assert.Equal("1.0", Read(Standard.CurrentFolder + "/data/" + Standard.InfoFilename));
         Assert.True(File.Exists(main + Standard.CurrentFolder + "/" + Standard.ProcessUnity + ".exe"));
-        Assert.Equal("20000101000000", Path.GetFileName(Directory.GetDirectories(main + Standard.ArchiveFolder).Single()));
+        Assert.Equal("20001231235959", Path.GetFileName(Directory.GetDirectories(main + Standard.ArchiveFolder).Single()));
         Assert.True(WaitFor(() => Read("screens.txt").Contains("8")));
     }
 
@@ -174,6 +186,16 @@ public class MivatiaServiceTests : IClassFixture<ServiceFixture> {
         String log = LogAfter(() => Record.Exception(() => fixture.Service.UUSUpdaterEvent(null, null)));
         Assert.Contains("Updating the Unity Updater Service Updater Service", log);
         Assert.Contains("Stopping service", log);
+        // The checks go on after the failed update.
+        FieldInfo timer = typeof(MivatiaService).GetField("unityUpdaterServiceUpdaterTimer", BindingFlags.NonPublic | BindingFlags.Instance);
+        Assert.True(((System.Timers.Timer)timer.GetValue(fixture.Service)).Enabled);
+    }
+
+    [Fact]
+    public void InstallerRegistersTheServiceToStartAutomaticallyAfterBoot() {
+        ServiceInstaller installer = new ProjectInstaller().Installers.OfType<ServiceInstaller>().Single();
+        Assert.Equal(ServiceStartMode.Automatic, installer.StartType);
+        Assert.True(installer.DelayedAutoStart);
     }
 
     [Fact]
