@@ -33,8 +33,8 @@ namespace com.obrefen.mivatia.beautywall.service {
             Log.Info("------------------------------------------------------------");
             Log.Info(Standard.LogEventLogName + " started.");
 
-            Thread mainThread = new Thread(DBWUpdater.WaitForUpdates);
-            mainThread.Start();
+            Thread waitForUpdatesThread = new Thread(DBWUpdater.WaitForUpdates);
+            waitForUpdatesThread.Start();
 
             ////Appversion.txt timer
             updateTimer = new System.Timers.Timer();
@@ -263,14 +263,14 @@ namespace com.obrefen.mivatia.beautywall.service {
             String currentFolder = Standard.MainFolderPath + Standard.CurrentFolder;
             String archiveFolder = Standard.MainFolderPath + Standard.ArchiveFolder;
             String archiveSubFolder = DateTime.Now.ToString("yyyyMMddHHmmss");
-            String deleteFolder = archiveFolder + "\\" + archiveSubFolder;
+            String archivedCurrentFolder = archiveFolder + "\\" + archiveSubFolder;
             String newSourceFolder = Standard.MainFolderPath + newInfo.UpdateFolder + "\\app";
 
             String currentExeFilePath = currentFolder + "\\" + Standard.ProcessUnity + ".exe";
             try {
-                Log.Debug("Moving current : " + currentFolder + " to " + deleteFolder);
+                Log.Debug("Moving current : " + currentFolder + " to " + archivedCurrentFolder);
                 WriteToScreen(5);
-                DBWUpdater.DirectoryCopy(currentFolder, deleteFolder, true);
+                DBWUpdater.DirectoryCopy(currentFolder, archivedCurrentFolder, true);
                 DBWUpdater.EmptyFolder(currentFolder);
 
                 Log.Debug("Moving update : " + newSourceFolder + " to current " + currentFolder);
@@ -284,8 +284,8 @@ namespace com.obrefen.mivatia.beautywall.service {
                     Log.Debug(e.Message);
                     DBWUpdater.EmptyFolder(currentFolder);
                     Directory.CreateDirectory(currentFolder);
-                    DBWUpdater.DirectoryCopy(deleteFolder, currentFolder, true);
-                    Directory.Delete(deleteFolder, true);
+                    DBWUpdater.DirectoryCopy(archivedCurrentFolder, currentFolder, true);
+                    Directory.Delete(archivedCurrentFolder, true);
                     WriteToScreen(12);
                 }
                 WriteToScreen(7);
@@ -345,11 +345,11 @@ namespace com.obrefen.mivatia.beautywall.service {
                             // refers to the same folder in both.
                             String[] fileNames = archivedVersions.ToArray();
                             if (fileNames.Length > 0) {
-                                long highestVersion = 0, tempint = 0; int highestVersionIndex = -1;
+                                long highestVersion = 0, version = 0; int highestVersionIndex = -1;
                                 for (int i = 0; i < fileNames.Length; i++) {
                                     try
                                     {
-                                        tempint = Convert.ToInt64(versionNumbers[i]);
+                                        version = Convert.ToInt64(versionNumbers[i]);
                                     }
                                     catch (Exception e)
                                     {
@@ -357,9 +357,9 @@ namespace com.obrefen.mivatia.beautywall.service {
                                         // the working version folder is used.
                                         continue;
                                     }
-                                    if (tempint > highestVersion)
+                                    if (version > highestVersion)
                                     {
-                                        highestVersion = tempint;
+                                        highestVersion = version;
                                         highestVersionIndex = i;
                                     }
                                 }
