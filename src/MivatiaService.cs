@@ -71,11 +71,11 @@ namespace com.obrefen.mivatia.beautywall.service {
             try {
                 String pathToInfoFile = Standard.MainFolderPath + Standard.UpdateServiceFolder + "\\" + Standard.InfoFilename;
                 String pathToUpdateInfo = Standard.MainFolderPath + Standard.UpdateAtFilename;
-                UpdateInfo infos = DBWUpdater.CompareUUSUVersions(pathToUpdateInfo, pathToInfoFile);
+                UpdateInfo info = DBWUpdater.CompareUUSUVersions(pathToUpdateInfo, pathToInfoFile);
                 // A null result or an empty update folder means no pending service update.
-                if (infos != null && !infos.UpdateFolder.Equals("")) {
-                    if (infos.IsNewer) {
-                        UpdateUUSUService(infos);
+                if (info != null && !info.UpdateFolder.Equals("")) {
+                    if (info.IsNewer) {
+                        UpdateUUSUService(info);
                     }
                 }
                 else {
@@ -452,9 +452,9 @@ namespace com.obrefen.mivatia.beautywall.service {
         *      10 : Unextracted file
         *      12 : Reverted Update
         */
-        private static void WriteToScreen(int s) {
+        private static void WriteToScreen(int screen) {
             Thread t = new Thread(StartUpdateScreenApp);
-            t.Start(s);
+            t.Start(screen);
         }
 
 
