@@ -300,7 +300,7 @@ namespace com.obrefen.mivatia.beautywall.service {
             finally {
                 // The update counts as failed if the current folder or the display exe in it is
                 // missing, whatever the steps above reported.
-                if (!Directory.Exists(currentFolder) || !File.Exists(currentFolder + "\\" + Standard.ProcessUnity + ".exe")) {
+                if (!Directory.Exists(currentFolder) || !File.Exists(currentExeFilePath)) {
                     WriteToScreen(8);
                     Log.Error("Update failed and left no current folder!");
                     try {
