@@ -109,7 +109,7 @@ namespace com.obrefen.mivatia.beautywall.service {
                 {
                     try
                     {
-                        Log.Debug("P:" + (p.ProcessName));
+                        Log.Debug("P:" + p.ProcessName);
                     }
                     catch (Exception ex)
                     {
@@ -351,7 +351,7 @@ namespace com.obrefen.mivatia.beautywall.service {
                                     {
                                         version = Convert.ToInt64(versionNumbers[i]);
                                     }
-                                    catch (Exception e)
+                                    catch (Exception)
                                     {
                                         // Names that are not numbers are skipped; if none parse,
                                         // the working version folder is used.
